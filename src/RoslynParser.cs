@@ -105,7 +105,7 @@ namespace Veldevik.Syntax.Parsers.Roslyn
                 {
                     // Joining lines: line y takes the tokens of line y - deltaY that start at or
                     // after x; every later line moves up by -deltaY.
-                    for (int i = y; i < Count + deltaY - 1; i++)
+                    for (int i = y; i < Count + deltaY; i++)
                     {
                         if (i == y)
                             this[i] = CopyPrevTokens(this[i], i - deltaY, x);
@@ -115,9 +115,9 @@ namespace Veldevik.Syntax.Parsers.Roslyn
                         }
                     }
 
-                    // This loop runs -deltaY + 1 times, so one more slot than the joined count is
-                    // trimmed from the end; the Count check stops it on an empty list.
-                    for (int i = 0; i <= -deltaY; i++)
+                    // Trims the -deltaY slots freed by the join from the end; the Count check stops
+                    // it on an empty list.
+                    for (int i = 0; i < -deltaY; i++)
                     {
                         if (Count == 0)
                             break;
@@ -1421,7 +1421,7 @@ namespace Veldevik.Syntax.Parsers.Roslyn
         /// <inheritdoc/>
         public override void ResetOptions()
         {
-            Options = ParserConsts.DefaultSyntaxOptions;
+            Options = ParserConsts.DefaultSyntaxOptions | SyntaxOptions.HandleStruct;
         }
 
         /// <inheritdoc/>
@@ -1587,8 +1587,7 @@ namespace Veldevik.Syntax.Parsers.Roslyn
         /// <inheritdoc/>
         public override bool ShouldSerializeOptions()
         {
-            // The serialization default includes HandleStruct, although ResetOptions sets
-            // DefaultSyntaxOptions alone.
+            // The serialization default includes HandleStruct, as ResetOptions does.
             return Options != (ParserConsts.DefaultSyntaxOptions | SyntaxOptions.HandleStruct);
         }
 
@@ -1730,8 +1729,9 @@ namespace Veldevik.Syntax.Parsers.Roslyn
 
         protected async void ReparseTextAsync(Document document)
         {
-            // The earlier parseTokenSource is replaced without being cancelled here; its parse
-            // keeps running to the end.
+            // The earlier parse is cancelled first, so it cannot finish last and put stale
+            // colours back.
+            parseTokenSource?.Cancel();
             parseTokenSource = new CancellationTokenSource();
             var cancellationToken = parseTokenSource.Token;
             try
