@@ -360,7 +360,7 @@ namespace Veldevik.Syntax.Parsers.Roslyn.CodeCompletion
             if (node is null)
                 return false;
 
-            var changes = Format(root, node.FullSpan, useSpaces, spacesInTab, operations);
+            var changes = Format(root, node.Span, useSpaces, spacesInTab, operations);
             pos = MovePoint(text, changes, pos);
             return changes.Count > 0;
         }
@@ -570,8 +570,12 @@ namespace Veldevik.Syntax.Parsers.Roslyn.CodeCompletion
             var options = workspace.CurrentSolution.Options
                 .WithChangedOption(FormattingOptions.UseTabs, LanguageNames.CSharp, !useSpaces)
                 .WithChangedOption(FormattingOptions.TabSize, LanguageNames.CSharp, spacesInTab)
-                .WithChangedOption(FormattingOptions.IndentationSize, LanguageNames.CSharp, spacesInTab);
-            var changes = Formatter.GetFormattedTextChanges(root, span, workspace, options);
+                .WithChangedOption(FormattingOptions.IndentationSize, LanguageNames.CSharp, spacesInTab)
+                .WithChangedOption(FormattingOptions.NewLine, LanguageNames.CSharp, "\r\n");
+            // The indentation of the span's first line is trivia of the token before it, so the span
+            // starts where that token ends.
+            int start = Math.Min(span.Start, root.FindToken(span.Start).GetPreviousToken().Span.End);
+            var changes = Formatter.GetFormattedTextChanges(root, TextSpan.FromBounds(start, span.End), workspace, options);
 
             var text = root.SyntaxTree.GetText();
             foreach (var change in changes.OrderByDescending(c => c.Span.Start))
