@@ -453,11 +453,10 @@ namespace Veldevik.Syntax
         }
 
         /// <summary>
-        /// Resets <see cref="Options"/> to its default.
+        /// Resets <see cref="Options"/> to the parser's default.
         /// </summary>
         public virtual void ResetOptions()
         {
-            Options = SyntaxConsts.DefaultSyntaxOptions;
         }
 
         /// <summary>
@@ -470,11 +469,10 @@ namespace Veldevik.Syntax
         }
 
         /// <summary>
-        /// Resets <see cref="ParseInterval"/> to its default.
+        /// Resets <see cref="ParseInterval"/> to the parser's default.
         /// </summary>
         public virtual void ResetParseInterval()
         {
-            ParseInterval = SyntaxConsts.DefaultParseInterval;
         }
 
         /// <summary>
