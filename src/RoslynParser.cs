@@ -144,8 +144,12 @@ namespace Veldevik.Syntax.Parsers.Roslyn
                         // Tokens starting at or after the edit move with it.
                         if (line.Start >= x)
                         {
+                            // A token that runs to end of line still ends at int.MaxValue.
+                            bool toEnd = line.Start + line.Length == int.MaxValue;
                             line.Start += deltaX;
                             line.Start = Math.Max(line.Start, 0);
+                            if (toEnd)
+                                line.Length = int.MaxValue - line.Start;
                         }
                         else if ((deltaX < 0) && (line.Start >= x + deltaX))
                         {
@@ -161,10 +165,10 @@ namespace Veldevik.Syntax.Parsers.Roslyn
                             if (!((line.Start + line.Length == x) && (deltaX > 0))
                                 || !IsStopChar(ch))
                             {
-                                // Tokens that run to end of line use int.MaxValue as Length;
-                                // adding to it would overflow, so they keep that length.
+                                // Tokens that run to end of line end at int.MaxValue; adding
+                                // to them would overflow, so they keep that length.
                                 line.Length +=
-                                    line.Length == int.MaxValue
+                                    line.Start + line.Length == int.MaxValue
                                     ? 0
                                     : deltaX;
                                 line.Length = Math.Max(line.Length, 0);
@@ -600,8 +604,7 @@ namespace Veldevik.Syntax.Parsers.Roslyn
 
             public int BeginUpdate()
             {
-                updateCount++;
-                return updateCount;
+                return Interlocked.Increment(ref updateCount);
             }
 
             /// <summary>
@@ -610,22 +613,20 @@ namespace Veldevik.Syntax.Parsers.Roslyn
             /// </summary>
             public int EndUpdate()
             {
-                updateCount--;
-                if (updateCount == 0)
+                int count = Interlocked.Decrement(ref updateCount);
+                if (count == 0)
                     Update();
-                return updateCount;
+                return count;
             }
 
             public int DisableUpdate()
             {
-                updateCount++;
-                return updateCount;
+                return Interlocked.Increment(ref updateCount);
             }
 
             public int EnableUpdate()
             {
-                updateCount--;
-                return updateCount;
+                return Interlocked.Decrement(ref updateCount);
             }
 
             public void Update()
