@@ -2193,7 +2193,7 @@ namespace Veldevik.Syntax.Parsers.Roslyn
             }
         }
 
-        private bool ReferenesContainRange(IList<IRange> references, IFileRange rng)
+        private bool ReferencesContainRange(IList<IRange> references, IFileRange rng)
         {
             foreach (IFileRange r in references)
             {
