@@ -1280,11 +1280,10 @@ namespace Veldevik.Syntax.Parsers.Roslyn
 
             // Returns the first location in source. Symbols that only have metadata locations give
             // null.
-            if ((symbol is not null) && (symbol is ISymbol))
+            if (symbol is not null)
             {
-                ISymbol symbol1 = (ISymbol)symbol;
-                result.Symbol = symbol1;
-                foreach (var location in symbol1.Locations)
+                result.Symbol = symbol;
+                foreach (var location in symbol.Locations)
                 {
                     if (location.Kind == LocationKind.SourceFile)
                     {
@@ -1961,14 +1960,14 @@ namespace Veldevik.Syntax.Parsers.Roslyn
 
             if (nodeOrToken.IsNode &&
                 Repository!.IsCollapsible(
-                    nodeOrToken.AsNode(), out string title1, out TextSpan span1, (Options & SyntaxOptions.HandleEmbedded) != 0))
+                    nodeOrToken.AsNode(), out string nodeTitle, out TextSpan nodeSpan, (Options & SyntaxOptions.HandleEmbedded) != 0))
             {
-                var lp1 = resolver.GetLineSpan(span1);
+                var lp = resolver.GetLineSpan(nodeSpan);
                 ranges.Add(new OutlineRange(
-                    new Point(lp1.StartLinePosition.Character, lp1.StartLinePosition.Line),
-                    new Point(lp1.EndLinePosition.Character, lp1.EndLinePosition.Line),
+                    new Point(lp.StartLinePosition.Character, lp.StartLinePosition.Line),
+                    new Point(lp.EndLinePosition.Character, lp.EndLinePosition.Line),
                     level,
-                    title1));
+                    nodeTitle));
                 // Children of a collapsible node are one level deeper; siblings keep the current
                 // level.
                 level++;
