@@ -139,39 +139,39 @@ namespace Veldevik.Syntax.Parsers.Roslyn
                 var tokens = this[y];
                 if (tokens != null)
                 {
-                    foreach (var line in tokens)
+                    foreach (var token in tokens)
                     {
                         // Tokens starting at or after the edit move with it.
-                        if (line.Start >= x)
+                        if (token.Start >= x)
                         {
                             // A token that runs to end of line still ends at int.MaxValue.
-                            bool toEnd = line.Start + line.Length == int.MaxValue;
-                            line.Start += deltaX;
-                            line.Start = Math.Max(line.Start, 0);
+                            bool toEnd = token.Start + token.Length == int.MaxValue;
+                            token.Start += deltaX;
+                            token.Start = Math.Max(token.Start, 0);
                             if (toEnd)
-                                line.Length = int.MaxValue - line.Start;
+                                token.Length = int.MaxValue - token.Start;
                         }
-                        else if ((deltaX < 0) && (line.Start >= x + deltaX))
+                        else if ((deltaX < 0) && (token.Start >= x + deltaX))
                         {
-                            line.Length += deltaX;
-                            line.Length = Math.Max(line.Length, 0);
+                            token.Length += deltaX;
+                            token.Length = Math.Max(token.Length, 0);
                         }
-                        else if (((line.Start + line.Length >= x) && (deltaX > 0)) ||
-                            ((line.Start + line.Length > x) && (deltaX < 0)))
+                        else if (((token.Start + token.Length >= x) && (deltaX > 0)) ||
+                            ((token.Start + token.Length > x) && (deltaX < 0)))
                         {
                             // Typing at a token's end extends it unless the typed char is
                             // punctuation or a separator, so "abc" + "d" stays one token while
                             // "abc" + ";" does not.
-                            if (!((line.Start + line.Length == x) && (deltaX > 0))
+                            if (!((token.Start + token.Length == x) && (deltaX > 0))
                                 || !IsStopChar(ch))
                             {
                                 // Tokens that run to end of line end at int.MaxValue; adding
                                 // to them would overflow, so they keep that length.
-                                line.Length +=
-                                    line.Start + line.Length == int.MaxValue
+                                token.Length +=
+                                    token.Start + token.Length == int.MaxValue
                                     ? 0
                                     : deltaX;
-                                line.Length = Math.Max(line.Length, 0);
+                                token.Length = Math.Max(token.Length, 0);
                             }
                         }
                     }
@@ -234,10 +234,10 @@ namespace Veldevik.Syntax.Parsers.Roslyn
                     return null;
 
                 IList<LineToken> result = new List<LineToken>();
-                foreach (var line in this[index]!)
+                foreach (var token in this[index]!)
                 {
-                    if (line.Start <= start)
-                        result.Add(line.Clone());
+                    if (token.Start <= start)
+                        result.Add(token.Clone());
                 }
 
                 return result;
@@ -256,10 +256,10 @@ namespace Veldevik.Syntax.Parsers.Roslyn
                 {
                     if (this[index] != null)
                     {
-                        foreach (var line in this[index]!)
+                        foreach (var token in this[index]!)
                         {
-                            if (line.Start >= start)
-                                result.Add(line.Clone());
+                            if (token.Start >= start)
+                                result.Add(token.Clone());
                         }
                     }
                 }
@@ -1473,8 +1473,8 @@ namespace Veldevik.Syntax.Parsers.Roslyn
                 if (cachedErrors is not null)
                 {
                     errors.Clear();
-                    foreach (var rng in cachedErrors)
-                        errors.Add(rng);
+                    foreach (var error in cachedErrors)
+                        errors.Add(error);
                     return errors.Count;
                 }
             }
@@ -2023,9 +2023,9 @@ namespace Veldevik.Syntax.Parsers.Roslyn
             // Returns '\0' outside the text; callers treat it as not a stop char.
             if (Strings is not null && (y >= 0) && (y < Strings.Count))
             {
-                var ch = Strings[y];
-                if ((x >= 0) && (x < ch.Length))
-                    return ch[x];
+                var text = Strings[y];
+                if ((x >= 0) && (x < text.Length))
+                    return text[x];
             }
 
             return '\0';
@@ -2132,15 +2132,15 @@ namespace Veldevik.Syntax.Parsers.Roslyn
                 {
                     if (!location.IsInSource)
                         continue;
-                    var thisContainer = location.SourceTree;
+                    var sourceTree = location.SourceTree;
 
                     // Without allDocuments, only locations in the current tree are kept.
-                    if (allDocuments || thisContainer == tree)
+                    if (allDocuments || sourceTree == tree)
                     {
                         SourceText text;
-                        if (!trees.TryGetValue(thisContainer!, out text!))
+                        if (!trees.TryGetValue(sourceTree!, out text!))
                         {
-                            text = thisContainer!.GetTextAsync().Result;
+                            text = sourceTree!.GetTextAsync().Result;
                             trees.Add(location.SourceTree!, text);
                         }
 
@@ -2150,7 +2150,7 @@ namespace Veldevik.Syntax.Parsers.Roslyn
                         Point e = Repository.GetPositionFromPos(text, span.End);
 
                         Common.IFileRange rng = new FileRange(
-                            s, e, thisContainer!.FilePath, GetLineText(text, s.Y));
+                            s, e, sourceTree!.FilePath, GetLineText(text, s.Y));
                         references.Add(rng);
                     }
                 }
@@ -2168,15 +2168,15 @@ namespace Veldevik.Syntax.Parsers.Roslyn
                 {
                     if (!location.Location.IsInSource)
                         continue;
-                    var thisContainer = location.Location.SourceTree;
+                    var sourceTree = location.Location.SourceTree;
 
-                    if (allDocuments || thisContainer == tree)
+                    if (allDocuments || sourceTree == tree)
                     {
                         SourceText text;
-                        if (!trees.TryGetValue(thisContainer!, out text!))
+                        if (!trees.TryGetValue(sourceTree!, out text!))
                         {
-                            text = thisContainer!.GetTextAsync().Result;
-                            trees.Add(thisContainer!, text);
+                            text = sourceTree!.GetTextAsync().Result;
+                            trees.Add(sourceTree!, text);
                         }
 
                         TextSpan span = location.Location.SourceSpan;
@@ -2185,7 +2185,7 @@ namespace Veldevik.Syntax.Parsers.Roslyn
                         Point e = Repository.GetPositionFromPos(text, span.End);
 
                         Common.IFileRange rng = new FileRange(
-                            s, e, thisContainer!.FilePath, GetLineText(text, s.Y));
+                            s, e, sourceTree!.FilePath, GetLineText(text, s.Y));
                         references.Add(rng);
                     }
                 }
