@@ -1492,8 +1492,7 @@ namespace Veldevik.Syntax.Parsers.Roslyn
             string key)
         {
             UpdateDocument();
-            bool result = Repository!.SmartFormat(ref pos, useSpaces, spacesInTab, operations);
-            return result;
+            return Repository!.SmartFormat(ref pos, useSpaces, spacesInTab, operations);
         }
 
         /// <inheritdoc/>
@@ -1502,8 +1501,7 @@ namespace Veldevik.Syntax.Parsers.Roslyn
             bool useSpaces, int spacesInTab, bool extended, ITextUndoList operations)
         {
             UpdateDocument();
-            bool result = Repository!.SmartFormat(ref start, ref end, useSpaces, spacesInTab, extended, operations);
-            return result;
+            return Repository!.SmartFormat(ref start, ref end, useSpaces, spacesInTab, extended, operations);
         }
 
         /// <inheritdoc/>
@@ -1624,8 +1622,7 @@ namespace Veldevik.Syntax.Parsers.Roslyn
         /// <returns><c>true</c> if text contains comment start characters; otherwise, <c>false</c>.</returns>
         protected virtual bool IsCommentStartAt(string text, string comment)
         {
-            string txt = text.TrimStart();
-            return txt.StartsWith(comment);
+            return text.TrimStart().StartsWith(comment);
         }
 
         /// <summary>
@@ -1809,9 +1806,7 @@ namespace Veldevik.Syntax.Parsers.Roslyn
         protected virtual void GetSyntaxErrorsInternal
             (SemanticModel model, SpanResolver resolver, IList<ISyntaxError> errors)
         {
-            var diagnostics = model.GetDiagnostics();
-            IEnumerable<Diagnostic>? items
-                = diagnostics.ToArray();
+            IEnumerable<Diagnostic> items = model.GetDiagnostics();
 
             if (ParserConsts.MaxDiagnosticCount > 0)
                 items = items.Take(ParserConsts.MaxDiagnosticCount);
@@ -1973,10 +1968,9 @@ namespace Veldevik.Syntax.Parsers.Roslyn
                 level++;
             }
 
-            var nodes = nodeOrToken.ChildNodesAndTokens();
-            foreach (var node in nodes)
+            foreach (var child in nodeOrToken.ChildNodesAndTokens())
             {
-                OutlineNodes(ranges, resolver, node, level);
+                OutlineNodes(ranges, resolver, child, level);
             }
         }
 
@@ -2149,9 +2143,8 @@ namespace Veldevik.Syntax.Parsers.Roslyn
                         Point s = Repository!.GetPositionFromPos(text, span.Start);
                         Point e = Repository.GetPositionFromPos(text, span.End);
 
-                        Common.IFileRange rng = new FileRange(
-                            s, e, sourceTree!.FilePath, GetLineText(text, s.Y));
-                        references.Add(rng);
+                        references.Add(new FileRange(
+                            s, e, sourceTree!.FilePath, GetLineText(text, s.Y)));
                     }
                 }
             }
@@ -2184,9 +2177,8 @@ namespace Veldevik.Syntax.Parsers.Roslyn
                         Point s = Repository!.GetPositionFromPos(text, span.Start);
                         Point e = Repository.GetPositionFromPos(text, span.End);
 
-                        Common.IFileRange rng = new FileRange(
-                            s, e, sourceTree!.FilePath, GetLineText(text, s.Y));
-                        references.Add(rng);
+                        references.Add(new FileRange(
+                            s, e, sourceTree!.FilePath, GetLineText(text, s.Y)));
                     }
                 }
             }
